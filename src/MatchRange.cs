@@ -1,0 +1,3 @@
+namespace IxviNor;
+
+internal readonly record struct MatchRange( int Offset, int Length );
