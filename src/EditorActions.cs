@@ -17,7 +17,7 @@ public sealed class EditorAction
     /// <param name="key">入力ジェスチャのキーです。</param>
     /// <param name="modifiers">入力ジェスチャの修飾キーです。</param>
     /// <param name="run">機能を実行し、結果のステータス文を返す処理です。</param>
-    public EditorAction(string header, string? gestureText, Key key, ModifierKeys modifiers, Func<TextEditor, string> run)
+    public EditorAction(string header, string? gestureText, Key key, ModifierKeys modifiers, Func<TextEditor, string?> run)
     {
         Header = header;
         GestureText = gestureText;
@@ -39,7 +39,7 @@ public sealed class EditorAction
     public ModifierKeys Modifiers { get; }
 
     /// <summary>機能を実行し、結果のステータス文を返す処理を取得します。</summary>
-    public Func<TextEditor, string> Run { get; }
+    public Func<TextEditor, string?> Run { get; }
 }
 
 /// <summary>

@@ -26,7 +26,7 @@ public partial class MainWindow
         // ロックされているタブは残す
         foreach (var tab in Tabs.ToList())
         {
-            if (!tab.IsLocked && !TryCloseTab(tab, false))
+            if (!tab.IsLocked && !TryCloseTab(tab, true))
             {
                 break;
             }
@@ -40,7 +40,7 @@ public partial class MainWindow
     {
         foreach (var tab in Tabs.ToList())
         {
-            if (tab != keep && !tab.IsLocked && !TryCloseTab(tab, false))
+            if (tab != keep && !tab.IsLocked && !TryCloseTab(tab, true))
             {
                 break;
             }
@@ -195,7 +195,7 @@ public partial class MainWindow
 
         var pos = e.GetPosition(TabStrip);
         // スクロールした場合は位置から、そうでなければ元の要素から挿入先のタブを求める
-        var scrolled = AutoScrollTabBox(TabStrip, pos, apply: !_useMultiRowTabs);
+        var scrolled = AutoScrollTabBox(TabStrip, pos, isHorizontal: !_useMultiRowTabs);
         if (e.Data.GetData(TabDragFormat) is DocumentTab dragTab)
         {
             var target = scrolled

@@ -48,6 +48,42 @@ public partial class MainWindow : Window
 	private GridLength _explorerWidth = new(240);
 	private readonly string[] _caretColors = new string[4];
 
+	private const double DefaultFontSize = 16d;
+	private const double MaxFontSize = 72d;
+	private static readonly int[] FontSizeChoices = [10, 11, 12, 13, 14, 16, 18, 20, 24, 28, 32];
+	private const string TabDragFormat = "IxviNor.DocumentTab";
+	private const string GroupDragFormat = "IxviNor.TabGroup";
+	private const string DefaultNewFileExtension = ".md";
+	private AppTheme _theme;
+	private readonly MarkdownPipeline _pipeline;
+	private readonly DispatcherTimer _renderTimer;
+	private readonly DispatcherTimer _externalChangeTimer;
+	private readonly MarkdownColorizer _colorizer;
+	private readonly FindReplacePanel _findPanel;
+	private readonly CaretGuideRenderer _caretGuide;
+	private readonly CaretGuideRenderer _secondaryCaretGuide;
+	private bool _checkUpdateOnStartup;
+	private bool _isCheckingUpdate;
+	private bool _isPreviewReady;
+	private bool _useMultiRowTabs;
+	private bool _useFixedTabWidth;
+	private int _groupCounter;
+	private DocumentTab? _contextTab;
+	private DocumentTab? _dragTab;
+	private TabGroup? _dragGroup;
+	private DocumentTab? _listDragTab;
+	private Point _dragStartPoint;
+	private Point _listDragStartPoint;
+	private DropLineAdorner? _tabDropAdorner;
+	private AdornerLayer? _tabDropLayer;
+	private long _tabLastAutoScrollTick;
+
+	private TabGroup? ActiveGroup => GroupStrip.SelectedItem as TabGroup;
+
+	private DocumentTab? ActiveTab => TabStrip.SelectedItem as DocumentTab;
+
+	private ObservableCollection<DocumentTab> Tabs => ActiveGroup?.Tabs ?? _emptyTabs;
+
 	public MainWindow() {
 		var settings = SettingsStore.Load();
 		FileTypes.Configure(settings.FileTypeEntries, settings.MaxFileSizeMb);

@@ -15,6 +15,17 @@ public sealed class TextEditorOptions
 {
     /// <summary>Gets or sets whether the view may scroll past the last line (kept, not applied).</summary>
     public bool AllowScrollBelowDocument { get; set; }
+
+    /// <summary>Gets or sets whether spaces are marked (kept, not drawn).</summary>
+    public bool ShowSpaces { get; set; }
+
+    /// <summary>Gets or sets whether tabs are marked (kept, not drawn).</summary>
+    public bool ShowTabs { get; set; }
+
+    /// <summary>Gets or sets whether the Tab key inserts spaces up to the next indentation stop.</summary>
+    public bool ConvertTabsToSpaces { get; set; }
+
+    public int IndentationSize { get; set; } = 4;
 }
 
 /// <summary>A position in the view: a 1-based line and column.</summary>
@@ -177,6 +188,21 @@ public class TextEditor : Control
         PushSelection();
         ApplyWordWrap();
         ApplySelectionBrush();
+    }
+
+    /// <summary>Inserts spaces for the Tab key when <see cref="TextEditorOptions.ConvertTabsToSpaces"/> is set.</summary>
+    protected override void OnPreviewKeyDown(KeyEventArgs e)
+    {
+        base.OnPreviewKeyDown(e);
+        if (e.Key == Key.Tab && Keyboard.Modifiers == ModifierKeys.None && Options.ConvertTabsToSpaces && Options.IndentationSize > 0)
+        {
+            int start = _selectionStart;
+            int column = start - _document.GetLineByOffset(start).Offset;
+            string spaces = new(' ', Options.IndentationSize - column % Options.IndentationSize);
+            _document.Replace(start, _selectionLength, spaces);
+            CaretOffset = start + spaces.Length;
+            e.Handled = true;
+        }
     }
 
     /// <summary>Passes keyboard focus on to the TextBox.</summary>

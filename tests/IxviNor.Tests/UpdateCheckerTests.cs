@@ -26,9 +26,9 @@ public class UpdateCheckerTests : IDisposable
     }
 
     [Theory]
-    [InlineData("v99.1.0", UpdateCheckStatus.NewVersionAvailable)]
-    [InlineData("current", UpdateCheckStatus.UpToDate)]
-    public async Task ComparesTheLatestReleaseWithTheRunningVersion(string tag, UpdateCheckStatus expected)
+    [InlineData("v99.1.0", nameof(UpdateCheckStatus.NewVersionAvailable))]
+    [InlineData("current", nameof(UpdateCheckStatus.UpToDate))]
+    public async Task ComparesTheLatestReleaseWithTheRunningVersion(string tag, string expected)
     {
         tag = tag == "current" ? "v" + UpdateChecker.CurrentVersion : tag;
         Task<UpdateCheckResult> check = UpdateChecker.CheckAsync();
@@ -36,7 +36,7 @@ public class UpdateCheckerTests : IDisposable
 
         UpdateCheckResult result = await check;
 
-        Assert.Equal(expected, result.Status);
+        Assert.Equal(expected, result.Status.ToString());
         Assert.Equal(tag.TrimStart('v'), result.LatestVersion);
         Assert.Equal("https://example.invalid/release", result.ReleaseUrl);
     }
