@@ -94,13 +94,21 @@ public partial class MainWindow
     /// </summary>
     private void Preview_NavigationStarting(object? sender, CoreWebView2NavigationStartingEventArgs e)
     {
+        // プレビューにドロップしたファイルは、ページを移らずにタブで開く
+        Uri.TryCreate(e.Uri, UriKind.Absolute, out var uri);
+        if (uri is { IsFile: true })
+        {
+            e.Cancel = true;
+            OpenExternalFiles([uri.LocalPath]);
+            return;
+        }
         if (!_isPreviewReady)
         {
             return;
         }
 
         e.Cancel = true;
-        if (!Uri.TryCreate(e.Uri, UriKind.Absolute, out var uri))
+        if (uri == null)
         {
             return;
         }

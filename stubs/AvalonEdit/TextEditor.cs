@@ -86,6 +86,7 @@ public class TextEditor : Control
             _document = value;
             HookDocument(value);
             LoadTextBox();
+            _scrollViewer?.ScrollToHome();
             SetSelection(0, 0, 0, push: true);
             DocumentChanged?.Invoke(this, EventArgs.Empty);
             TextArea.TextView.OnVisualLinesChanged();
@@ -169,6 +170,8 @@ public class TextEditor : Control
         {
             _textBox.TextChanged -= TextBox_Changed;
             _textBox.SelectionChanged -= TextBox_Changed;
+            _textBox.PreviewKeyDown -= TextBox_PreviewKeyDown;
+            DataObject.RemovePastingHandler(_textBox, TextBox_Pasting);
         }
 
         _scrollViewer = GetTemplateChild("PART_ScrollViewer") as ScrollViewer;
@@ -182,6 +185,8 @@ public class TextEditor : Control
         {
             _textBox.TextChanged += TextBox_Changed;
             _textBox.SelectionChanged += TextBox_Changed;
+            _textBox.PreviewKeyDown += TextBox_PreviewKeyDown;
+            DataObject.AddPastingHandler(_textBox, TextBox_Pasting);
         }
 
         LoadTextBox();
@@ -196,13 +201,46 @@ public class TextEditor : Control
         base.OnPreviewKeyDown(e);
         if (e.Key == Key.Tab && Keyboard.Modifiers == ModifierKeys.None && Options.ConvertTabsToSpaces && Options.IndentationSize > 0)
         {
-            int start = _selectionStart;
-            int column = start - _document.GetLineByOffset(start).Offset;
-            string spaces = new(' ', Options.IndentationSize - column % Options.IndentationSize);
-            _document.Replace(start, _selectionLength, spaces);
-            CaretOffset = start + spaces.Length;
+            int column = _selectionStart - _document.GetLineByOffset(_selectionStart).Offset;
+            ReplaceSelection(new string(' ', Options.IndentationSize - column % Options.IndentationSize));
             e.Handled = true;
         }
+    }
+
+    /// <summary>Inserts the document's own line break for Enter, as AvalonEdit does (the TextBox would insert CRLF).</summary>
+    /// <remarks>On the inner TextBox, so the program's PreviewKeyDown on the editor sees Enter first.</remarks>
+    private void TextBox_PreviewKeyDown(object sender, KeyEventArgs e)
+    {
+        if (e.Key == Key.Enter && (Keyboard.Modifiers & ~ModifierKeys.Shift) == ModifierKeys.None)
+        {
+            ReplaceSelection(DocumentNewLine());
+            e.Handled = true;
+        }
+    }
+
+    /// <summary>Gives pasted text the document's line breaks.</summary>
+    private void TextBox_Pasting(object sender, DataObjectPastingEventArgs e)
+    {
+        if (e.DataObject.GetData(DataFormats.UnicodeText) is string text)
+        {
+            string converted = text.ReplaceLineEndings(DocumentNewLine());
+            if (converted != text)
+            {
+                e.DataObject = new DataObject(DataFormats.UnicodeText, converted);
+            }
+        }
+    }
+
+    private string DocumentNewLine() =>
+        TextUtilities.GetNewLineFromDocument(_document, _document.GetLineByOffset(_selectionStart).LineNumber);
+
+    /// <summary>Replaces the selection with <paramref name="text"/> and puts the caret after it.</summary>
+    private void ReplaceSelection(string text)
+    {
+        int start = _selectionStart;
+        _document.Replace(start, _selectionLength, text);
+        CaretOffset = start + text.Length;
+        BringOffsetIntoView(_caretOffset);
     }
 
     /// <summary>Passes keyboard focus on to the TextBox.</summary>
@@ -265,6 +303,8 @@ public class TextEditor : Control
         textBox.SetValue(BackgroundProperty, Brushes.Transparent);
         textBox.SetValue(ForegroundProperty, new TemplateBindingExtension(ForegroundProperty));
         textBox.SetValue(PaddingProperty, new TemplateBindingExtension(PaddingProperty));
+        textBox.SetValue(TextBoxBase.CaretBrushProperty, new TemplateBindingExtension(ForegroundProperty));
+        textBox.SetValue(TextBoxBase.IsInactiveSelectionHighlightEnabledProperty, true);
 
         var scrollViewer = new FrameworkElementFactory(typeof(ScrollViewer), "PART_ScrollViewer");
         scrollViewer.SetValue(ScrollViewer.HorizontalScrollBarVisibilityProperty, ScrollBarVisibility.Auto);
@@ -414,6 +454,12 @@ public class TextEditor : Control
                 textBox.Select(start, removed);
                 textBox.SelectedText = docText.Substring(start, inserted);
             });
+
+            // TextBox.Select never ends inside "\r\n" or a surrogate pair, so such a patch can miss: load it whole.
+            if (_textBox.Text != docText)
+            {
+                LoadTextBox();
+            }
         }
 
         PushSelection();
