@@ -525,11 +525,15 @@ public class TextEditor : Control
         return true;
     }
 
+    /// <summary>Reads the TextBox's selection; the caret is its moving end (the end when the start stayed put).</summary>
     private void ReadSelection()
     {
         if (_textBox is not null)
         {
-            SetSelection(_textBox.CaretIndex, _textBox.SelectionStart, _textBox.SelectionLength, push: false);
+            int start = _textBox.SelectionStart;
+            int length = _textBox.SelectionLength;
+            int caret = length > 0 && start == _selectionStart ? start + length : start;
+            SetSelection(caret, start, length, push: false);
         }
     }
 
