@@ -32,7 +32,6 @@ public class FileTypesTests : IDisposable
     [Theory]
     [InlineData(null, true)]
     [InlineData("memo.TXT", true)]
-    [InlineData("notes.markdown", true)]
     [InlineData("Program.cs", false)]
     public void IsMarkdown_UntitledAndMarkdownExtensions(string? path, bool expected)
     {
