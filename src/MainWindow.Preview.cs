@@ -75,10 +75,11 @@ public partial class MainWindow
     /// <summary>
     /// 最初のページを読み込めたら、テーマを伝えて本文を表示する。
     /// (止めたページ移動の完了通知もここに来るので、2回目以降は何もしない。)
+    /// 読み込み直す途中で次の読み込みに替わったページ(失敗の通知)は待たない。
     /// </summary>
     private async void Preview_NavigationCompleted(object? sender, CoreWebView2NavigationCompletedEventArgs e)
     {
-        if (_isPreviewReady)
+        if (_isPreviewReady || !e.IsSuccess)
         {
             return;
         }
@@ -153,13 +154,17 @@ public partial class MainWindow
         }
 
         _previewFolder = folder;
-        if (!_isPreviewReady)
+        if (Preview.CoreWebView2 == null)
         {
             return;
         }
 
         Preview.CoreWebView2.ClearVirtualHostNameToFolderMapping(PreviewHostName);
         Preview.CoreWebView2.SetVirtualHostNameToFolderMapping(PreviewHostName, folder, CoreWebView2HostResourceAccessKind.Allow);
+
+        // 読み込み済みのページには新しい割り当てが効かないことがあるので、ページを読み込み直す(完了時に本文を表示し直す)
+        _isPreviewReady = false;
+        Preview.CoreWebView2.NavigateToString(PreviewTemplate.CreatePreviewPage("https://" + PreviewHostName + "/", _theme.IsDark, _fontSize));
     }
 
     /// <summary>

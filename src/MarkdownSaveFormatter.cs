@@ -57,7 +57,8 @@ public static class MarkdownSaveFormatter
         }
         if (options.EnsureFinalNewline)
         {
-            while (lines.Count > 0 && lines[^1].Text.Length == 0 && lines[^1].Kind != LineKind.Fence)
+            // 最後の改行の後の空の区切りは、コードブロックの中でも文書の行ではない
+            while (lines.Count > 0 && lines[^1].Text.Length == 0 && (lines[^1].Kind != LineKind.Fence || lines[^1].Break.Length == 0))
             {
                 lines.RemoveAt(lines.Count - 1);
             }

@@ -62,4 +62,15 @@ public class MarkdownSaveFormatterTests
             o.SurroundBlocksWithBlankLines = true;
         }), "\n"));
     }
+
+    [Fact]
+    public void EnsureFinalNewline_AtAnUnclosedFence_AddsNothingOnTheNextSave()
+    {
+        SaveFormatOptions options = Only(o => o.EnsureFinalNewline = true);
+
+        string once = MarkdownSaveFormatter.Apply("# Note\n\n```\ncode\n", options, "\n");
+
+        Assert.Equal("# Note\n\n```\ncode\n", once);
+        Assert.Equal(once, MarkdownSaveFormatter.Apply(once, options, "\n"));
+    }
 }
