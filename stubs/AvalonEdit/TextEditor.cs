@@ -127,6 +127,26 @@ public class TextEditor : Control
         }
     }
 
+    public static readonly DependencyProperty ShowLineNumbersProperty =
+        DependencyProperty.Register(nameof(ShowLineNumbers), typeof(bool), typeof(TextEditor), new FrameworkPropertyMetadata(false));
+
+    public static readonly DependencyProperty LineNumbersForegroundProperty =
+        DependencyProperty.Register(nameof(LineNumbersForeground), typeof(Brush), typeof(TextEditor), new FrameworkPropertyMetadata(Brushes.Gray));
+
+    /// <summary>Gets or sets whether line numbers are shown (kept, not drawn).</summary>
+    public bool ShowLineNumbers
+    {
+        get => (bool)GetValue(ShowLineNumbersProperty);
+        set => SetValue(ShowLineNumbersProperty, value);
+    }
+
+    /// <summary>Gets or sets the brush of the line numbers (kept, not drawn).</summary>
+    public Brush LineNumbersForeground
+    {
+        get => (Brush)GetValue(LineNumbersForegroundProperty);
+        set => SetValue(LineNumbersForegroundProperty, value);
+    }
+
     public double HorizontalOffset => _scrollViewer?.HorizontalOffset ?? 0;
 
     internal double VerticalOffset => _scrollViewer?.VerticalOffset ?? 0;
