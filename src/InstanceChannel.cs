@@ -132,19 +132,19 @@ internal static class InstanceChannel
             {
                 // A client that connected and hung up without sending
                 // (process killed between Connect and its write completing)
-                // surfaces as a broken pipe here — disconnect if still
-                // connected and wait for the next one.
-                if (!server.IsConnected)
-                {
-                    continue;
-                }
-
+                // surfaces as a broken pipe here — disconnect it, since a
+                // broken pipe is no longer connected but cannot wait again
+                // until it is, and wait for the next one.
                 try
                 {
                     server.Disconnect();
                 }
                 catch (IOException)
                 {
+                }
+                catch (InvalidOperationException)
+                {
+                    // The wait itself failed: there is no connection to end.
                 }
             }
             catch (ObjectDisposedException)
