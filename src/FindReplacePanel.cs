@@ -10,10 +10,7 @@ using ICSharpCode.AvalonEdit;
 using ICSharpCode.AvalonEdit.Document;
 using ICSharpCode.AvalonEdit.Editing;
 using ICSharpCode.AvalonEdit.Rendering;
-using RegexFindMatch = System.Text.RegularExpressions.Match;
-using RegexFindRegex = System.Text.RegularExpressions.Regex;
-using RegexFindRegexOptions = System.Text.RegularExpressions.RegexOptions;
-using RegexFindRegexMatchTimeoutException = System.Text.RegularExpressions.RegexMatchTimeoutException;
+using System.Text.RegularExpressions;
 
 namespace IxviNor;
 
@@ -98,7 +95,7 @@ public partial class FindReplacePanel : UserControl
         string candidate = string.IsNullOrEmpty( initialText ) ? _editor.SelectedText : initialText;
         if ( candidate.Length > 0 && candidate.Length <= 200 && candidate.IndexOfAny( new[] { '\r', '\n' } ) < 0 )
         {
-            FindBox.Text = RegexToggle.IsChecked == true ? RegexFindRegex.Escape( candidate ) : candidate;
+            FindBox.Text = RegexToggle.IsChecked == true ? Regex.Escape( candidate ) : candidate;
         }
 
         Refresh( selectNearest: true );
@@ -294,7 +291,7 @@ public partial class FindReplacePanel : UserControl
         return _matches.FindIndex( m => m.Offset == selectionStart && m.Length == selectionLength );
     }
 
-    private RegexFindRegex? BuildRegex( out string? error )
+    private Regex? BuildRegex( out string? error )
     {
         error = null;
         string text = FindBox.Text;
@@ -303,22 +300,22 @@ public partial class FindReplacePanel : UserControl
             return null;
         }
 
-        string pattern = RegexToggle.IsChecked == true ? text : RegexFindRegex.Escape( text );
+        string pattern = RegexToggle.IsChecked == true ? text : Regex.Escape( text );
         if ( WordToggle.IsChecked == true )
         {
             // 前後に単語文字が続かない位置だけに一致させる。
             pattern = @"(?<!\w)(?:" + pattern + @")(?!\w)";
         }
 
-        var options = RegexFindRegexOptions.Multiline | RegexFindRegexOptions.CultureInvariant;
+        var options = RegexOptions.Multiline | RegexOptions.CultureInvariant;
         if ( CaseToggle.IsChecked != true )
         {
-            options |= RegexFindRegexOptions.IgnoreCase;
+            options |= RegexOptions.IgnoreCase;
         }
 
         try
         {
-            return new RegexFindRegex( pattern, options, TimeSpan.FromSeconds( 2 ) );
+            return new Regex( pattern, options, TimeSpan.FromSeconds( 2 ) );
         }
         catch ( ArgumentException ex )
         {
@@ -365,7 +362,7 @@ public partial class FindReplacePanel : UserControl
         UpdateCountText();
     }
 
-    private void CollectMatches( RegexFindRegex regex, string text )
+    private void CollectMatches( Regex regex, string text )
     {
         try
         {
@@ -383,7 +380,7 @@ public partial class FindReplacePanel : UserControl
                 _matches.Add( new MatchRange( match.Index, match.Length ) );
             }
         }
-        catch ( RegexFindRegexMatchTimeoutException )
+        catch ( RegexMatchTimeoutException )
         {
             _timedOut = true;
         }
@@ -463,7 +460,7 @@ public partial class FindReplacePanel : UserControl
         string template = regexMode ? UnescapeReplacement( ReplaceBox.Text ) : ReplaceBox.Text;
         try
         {
-            foreach ( RegexFindMatch match in regex.Matches( text ) )
+            foreach ( Match match in regex.Matches( text ) )
             {
                 if ( match.Length == 0 )
                 {
@@ -473,7 +470,7 @@ public partial class FindReplacePanel : UserControl
                 replacements.Add( ( match.Index, match.Length, replacement ) );
             }
         }
-        catch ( RegexFindRegexMatchTimeoutException )
+        catch ( RegexMatchTimeoutException )
         {
             _timedOut = true;
             UpdateCountText();
@@ -507,7 +504,7 @@ public partial class FindReplacePanel : UserControl
         UpdateCountText();
     }
 
-    private string BuildReplacement( RegexFindRegex regex, string text, MatchRange range )
+    private string BuildReplacement( Regex regex, string text, MatchRange range )
     {
         if ( RegexToggle.IsChecked != true )
         {
@@ -523,7 +520,7 @@ public partial class FindReplacePanel : UserControl
                 return match.Result( template );
             }
         }
-        catch ( RegexFindRegexMatchTimeoutException )
+        catch ( RegexMatchTimeoutException )
         {
         }
 
