@@ -9,7 +9,6 @@ using System.Text.RegularExpressions;
 using System.Windows;
 using Markdig;
 using Microsoft.Web.WebView2.Core;
-using CoreEnvironment = Microsoft.Web.WebView2.Core.CoreWebView2Environment;
 
 namespace IxviNor;
 
@@ -56,7 +55,7 @@ public partial class MainWindow
         {
             var userDataFolder = Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "WeldaVio", "IxviNor", "WebView2");
-            var environment = await CoreEnvironment.CreateAsync(null, userDataFolder);
+            var environment = await CoreWebView2Environment.CreateAsync(null, userDataFolder);
             await Preview.EnsureCoreWebView2Async(environment);
             var core = Preview.CoreWebView2;
             core.SetVirtualHostNameToFolderMapping(PreviewHostName, _previewFolder, CoreWebView2HostResourceAccessKind.Allow);

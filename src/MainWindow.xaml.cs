@@ -24,7 +24,6 @@ using ICSharpCode.AvalonEdit.Document;
 using ICSharpCode.AvalonEdit.Rendering;
 using Microsoft.Win32;
 using Microsoft.Web.WebView2.Core;
-using CoreEnvironment = Microsoft.Web.WebView2.Core.CoreWebView2Environment;
 using WebView2 = Microsoft.Web.WebView2.Wpf.WebView2;
 using Microsoft.VisualBasic.FileIO;
 
