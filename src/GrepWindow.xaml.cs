@@ -445,18 +445,18 @@ public partial class GrepWindow : Window
         {
             int breakIndex = text.IndexOfAny(LineBreaks, position);
             string content;
-            string line;
+            string lineBreak;
             if (breakIndex < 0)
             {
                 content = text.Substring(position);
-                line = string.Empty;
+                lineBreak = string.Empty;
                 position = text.Length;
             }
             else
             {
                 int breakLength = text[breakIndex] == '\r' && breakIndex + 1 < text.Length && text[breakIndex + 1] == '\n' ? 2 : 1;
                 content = text.Substring(position, breakIndex - position);
-                line = text.Substring(breakIndex, breakLength);
+                lineBreak = text.Substring(breakIndex, breakLength);
                 position = breakIndex + breakLength;
             }
 
@@ -470,7 +470,7 @@ public partial class GrepWindow : Window
                 replaced++;
                 return useRegex ? match.Result(template) : template;
             }));
-            builder.Append(line);
+            builder.Append(lineBreak);
         }
 
         count = replaced;
