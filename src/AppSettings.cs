@@ -39,12 +39,12 @@ public sealed class AppSettings
     public bool AutoReloadExternalChanges { get; set; } = true;
     public bool CheckUpdateOnStartup { get; set; }
     public ScrollSyncMode ScrollSyncMode { get; set; } = ScrollSyncMode.Both;
-    public int RecentItemsLimit { get; set; } = 10;
+    public int RecentItemsLimit { get; set; } = RecentItems.DefaultLimit;
     public bool UseMultiRowTabs { get; set; }
     public bool UseFixedTabWidth { get; set; }
-    public int FixedTabWidth { get; set; } = 160;
-    public int TocMinLevel { get; set; } = 2;
-    public int TocMaxLevel { get; set; } = 4;
+    public int FixedTabWidth { get; set; } = TabWidth.DefaultWidth;
+    public int TocMinLevel { get; set; } = TableOfContents.DefaultMinLevel;
+    public int TocMaxLevel { get; set; } = TableOfContents.DefaultMaxLevel;
     public List<string> RecentFiles { get; set; } = new();
     public List<string> RecentFolders { get; set; } = new();
     public bool SaveTrimTrailingWhitespace { get; set; } = true;
@@ -53,7 +53,7 @@ public sealed class AppSettings
     public bool SaveSurroundBlocksWithBlankLines { get; set; } = true;
     public bool SaveUnifyLineEndings { get; set; } = true;
     public string? FileTypeEntries { get; set; }
-    public int MaxFileSizeMb { get; set; } = 5;
+    public int MaxFileSizeMb { get; set; } = FileTypes.DefaultMaxFileSizeMb;
     public int ActiveGroupIndex { get; set; }
     public List<GroupState> Groups { get; set; } = new();
 }
@@ -168,12 +168,12 @@ public sealed class SettingsValues
     public bool AutoReloadExternalChanges { get; set; } = true;
     public bool CheckUpdateOnStartup { get; set; }
     public ScrollSyncMode ScrollSyncMode { get; set; } = ScrollSyncMode.Both;
-    public int RecentItemsLimit { get; set; } = 10;
+    public int RecentItemsLimit { get; set; } = RecentItems.DefaultLimit;
     public bool UseMultiRowTabs { get; set; }
     public bool UseFixedTabWidth { get; set; }
-    public int FixedTabWidth { get; set; } = 160;
-    public int TocMinLevel { get; set; } = 2;
-    public int TocMaxLevel { get; set; } = 4;
+    public int FixedTabWidth { get; set; } = TabWidth.DefaultWidth;
+    public int TocMinLevel { get; set; } = TableOfContents.DefaultMinLevel;
+    public int TocMaxLevel { get; set; } = TableOfContents.DefaultMaxLevel;
     public bool HighlightMatchLines { get; set; } = true;
     public string FontFamily { get; set; } = "Consolas, BIZ UDGothic";
     public double FontSize { get; set; } = 16d;
