@@ -33,11 +33,11 @@ public partial class MainWindow : Window
 	private bool _isSidebarShown = true;
 	private readonly List<string> _recentFiles = [];
 	private readonly List<string> _recentFolders = [];
-	private int _recentLimit = 10;
+	private int _recentLimit = RecentItems.DefaultLimit;
 	private readonly TextDocument _emptyDocument = new();
 	private ScrollSyncMode _scrollSyncMode = ScrollSyncMode.Both;
 	private ScrollSyncMode _scrollSyncModeWhenOn = ScrollSyncMode.Both;
-	private int _fixedTabWidth = 160;
+	private int _fixedTabWidth = TabWidth.DefaultWidth;
 	private string _previewFolder = Environment.CurrentDirectory;
 	private bool _isAutoReloadEnabled = true;
 	private readonly SaveFormatOptions _saveFormat = new();
