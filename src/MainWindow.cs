@@ -238,7 +238,7 @@ public partial class MainWindow : Window
 			return;
 		}
 		var tab = ActiveTab;
-		if (tab != null && ((System.Collections.IList)TabListBox.Items).Contains(tab)) {
+		if (tab != null && TabListBox.Items.Contains(tab)) {
 			TabListBox.SelectedItem = tab;
 			TabListBox.ScrollIntoView(tab);
 		} else {
@@ -614,6 +614,6 @@ public partial class MainWindow : Window
 	private void SetTabWidth(bool useFixedWidth, int width) {
 		_useFixedTabWidth = useFixedWidth;
 		_fixedTabWidth = TabWidth.Clamp(width);
-		Application.Current.Resources["TabItemWidth"] = useFixedWidth ? (double)_fixedTabWidth : double.NaN;
+		Application.Current.Resources["TabItemWidth"] = useFixedWidth ? _fixedTabWidth : double.NaN;
 	}
 }
