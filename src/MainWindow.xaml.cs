@@ -640,11 +640,11 @@ public partial class MainWindow : Window
             .SelectMany(g => g.Tabs.Select(t => (g, t)))
             .Where(x => x.t.FilePath is not null && IsSameOrInside(x.t.FilePath, path))
             .ToList();
-        var unsaved = affected.Select(x => x.t).FirstOrDefault(t => t.IsDirty || t.IsLocked);
-        if (unsaved is not null)
+        var blockingTab = affected.Select(x => x.t).FirstOrDefault(t => t.IsDirty || t.IsLocked);
+        if (blockingTab is not null)
         {
             MessageBox.Show(this,
-                $"「{unsaved.Name}」は、{(unsaved.IsDirty ? "未保存の変更があります。先に保存するか、閉じてから削除してください。" : "ロックされています。ロックを解除してから削除してください。")}",
+                $"「{blockingTab.Name}」は、{(blockingTab.IsDirty ? "未保存の変更があります。先に保存するか、閉じてから削除してください。" : "ロックされています。ロックを解除してから削除してください。")}",
                 "IxviNor", MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
         }
