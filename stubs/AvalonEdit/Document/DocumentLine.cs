@@ -49,9 +49,6 @@ public sealed class DocumentLine : ISegment
     /// <summary>Gets the offset of the line break (the end of the text of the line).</summary>
     public int EndOffset => Offset + Length;
 
-    /// <summary>Gets the number of characters including the line break.</summary>
-    public int TotalLength => Length + DelimiterLength;
-
     /// <summary>Gets the length of the line break: 2 for CRLF, 1 for LF or CR, 0 for the last line.</summary>
     public int DelimiterLength { get; private set; }
 
